@@ -8,6 +8,7 @@ namespace PythonGoEnv {
 class Program {
 
     static readonly string PYTHON_VERSION = "3.12";
+    static readonly string PIP_INDEX_URL = Environment.GetEnvironmentVariable("PIP_INDEX_URL") ?? "https://pypi.tuna.tsinghua.edu.cn/simple";
 
     static void Main() {
         string result = RunCMD("python", "-V", false);
@@ -31,8 +32,8 @@ class Program {
                 var cont = new StreamReader(stream).ReadToEnd();
                 cont = cont.Replace("\r\n", " ");
                 Console.WriteLine("开始安装依赖");
-                RunCMD("python", "-m pip install --upgrade pip -i https://pypi.tuna.tsinghua.edu.cn/simple", true);
-                RunCMD("python", "-m pip install " + cont + " -i https://pypi.tuna.tsinghua.edu.cn/simple --no-cache-dir", true);
+                RunCMD("python", "-m pip install --upgrade pip -i " + PIP_INDEX_URL, true);
+                RunCMD("python", "-m pip install " + cont + " -i " + PIP_INDEX_URL + " --no-cache-dir", true);
                 WriteColor("---程序运行完成---", ConsoleColor.Green);
             }
         }

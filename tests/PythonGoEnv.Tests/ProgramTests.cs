@@ -1,10 +1,66 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace PythonGoEnv.Tests {
 public class ProgramTests {
+
+    [Fact]
+    public async Task InstallJobInstallsPackageListFromMirror() {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var venv = Path.Combine(dir, "venv");
+        Process.Start("python3.12", "-m venv " + venv).WaitForExit();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+        var index = "http://127.0.0.1:" + port + "/simple";
+        listener.Stop();
+        var mirror = Process.Start(new ProcessStartInfo("bash") {
+            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/mirror"), port },
+        });
+        try {
+            using (var http = new HttpClient()) {
+                for (int i = 0; i < 50; i++) {
+                    try {
+                        await http.GetStringAsync(index + "/");
+                        break;
+                    }
+                    catch (HttpRequestException) {
+                        await Task.Delay(200);
+                    }
+                }
+            }
+            var start = new ProcessStartInfo("dotnet") {
+                ArgumentList = { Path.Combine(AppContext.BaseDirectory, "PythonGoEnv.dll") },
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            start.Environment["PATH"] = Path.Combine(venv, "bin") + ":" + start.Environment["PATH"];
+            start.Environment["PIP_INDEX_URL"] = index;
+            start.Environment["PIP_CONFIG_FILE"] = "/dev/null";
+            start.Environment.Remove("PIP_FIND_LINKS");
+            var program = Process.Start(start);
+            program.StandardInput.Close();
+            var output = program.StandardOutput.ReadToEnd();
+            program.WaitForExit();
+            Assert.Contains("Python 版本检查成功", output);
+            Assert.Contains("Looking in indexes: " + index, output);
+            Assert.Contains("---程序运行完成---", output);
+            var show = Process.Start(Path.Combine(venv, "bin", "python"), "-m pip show setuptools wheel");
+            show.WaitForExit();
+            Assert.Equal(0, show.ExitCode);
+        }
+        finally {
+            mirror.Kill();
+            Directory.Delete(dir, true);
+        }
+    }
 
     [Fact]
     public void PathRepairMovesPythonFoldersToUserPathAndOtherPythonsToItsEnd() {
