@@ -68,7 +68,12 @@ class Program {
         p.StartInfo.UseShellExecute = false;
         p.StartInfo.CreateNoWindow = false;
         p.StartInfo.RedirectStandardOutput = !output;
-        p.Start();
+        try {
+            p.Start();
+        }
+        catch (System.ComponentModel.Win32Exception) {
+            return "";
+        }
         p.WaitForExit();
         return output ? "" : p.StandardOutput.ReadLine();
     }

@@ -36,19 +36,7 @@ public class ProgramTests {
                     }
                 }
             }
-            var start = new ProcessStartInfo("dotnet") {
-                ArgumentList = { Path.Combine(AppContext.BaseDirectory, "PythonGoEnv.dll") },
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            start.Environment["PATH"] = Path.Combine(venv, "bin") + ":" + start.Environment["PATH"];
-            start.Environment["PIP_INDEX_URL"] = index;
-            start.Environment["PIP_CONFIG_FILE"] = "/dev/null";
-            start.Environment.Remove("PIP_FIND_LINKS");
-            var program = Process.Start(start);
-            program.StandardInput.Close();
-            var output = program.StandardOutput.ReadToEnd();
-            program.WaitForExit();
+            var output = RunProgram(Path.Combine(venv, "bin") + ":" + Environment.GetEnvironmentVariable("PATH"), index);
             Assert.Contains("Python 版本检查成功", output);
             Assert.Contains("Looking in indexes: " + index, output);
             Assert.Contains("---程序运行完成---", output);
@@ -70,6 +58,8 @@ public class ProgramTests {
             Directory.CreateDirectory(d);
         File.WriteAllText(Path.Combine(a, "python.exe"), "not a Python Software Foundation 3.12 build");
         File.WriteAllText(Path.Combine(b, "pip.exe"), "");
+        // No python on PATH: Main goes on to the Path repair.
+        Assert.Contains("Python 版本检查失败", RunProgram(dir, ""));
         var findDll = Type.GetType("PythonGoEnv.Program, PythonGoEnv").GetMethod("FindDLL", BindingFlags.NonPublic | BindingFlags.Static);
         var stdout = Console.Out;
         var output = new StringWriter();
@@ -88,6 +78,23 @@ public class ProgramTests {
             "set name: Path, value: " + c + ";" + a + " to: user",
         }, output.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
         Directory.Delete(dir, true);
+    }
+
+    static string RunProgram(string path, string index) {
+        var start = new ProcessStartInfo("dotnet") {
+            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "PythonGoEnv.dll") },
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+        };
+        start.Environment["PATH"] = path;
+        start.Environment["PIP_INDEX_URL"] = index;
+        start.Environment["PIP_CONFIG_FILE"] = "/dev/null";
+        start.Environment.Remove("PIP_FIND_LINKS");
+        var program = Process.Start(start);
+        program.StandardInput.Close();
+        var output = program.StandardOutput.ReadToEnd();
+        program.WaitForExit();
+        return output;
     }
 }
 
