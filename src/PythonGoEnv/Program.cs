@@ -61,13 +61,13 @@ class Program {
         Console.ForegroundColor = ConsoleColor.Gray;
     }
 
-    static string RunCMD(string process_name, string arg, bool output) {
+    static string RunCMD(string process_name, string arg, bool showOutput) {
         var p = new Process();
         p.StartInfo.FileName = process_name;
         p.StartInfo.Arguments = arg;
         p.StartInfo.UseShellExecute = false;
         p.StartInfo.CreateNoWindow = false;
-        p.StartInfo.RedirectStandardOutput = !output;
+        p.StartInfo.RedirectStandardOutput = !showOutput;
         try {
             p.Start();
         }
@@ -75,7 +75,7 @@ class Program {
             return "";
         }
         p.WaitForExit();
-        return output ? "" : p.StandardOutput.ReadLine();
+        return showOutput ? "" : p.StandardOutput.ReadLine();
     }
 
     static void FindDLL(string[] path, string target) {
@@ -96,11 +96,11 @@ class Program {
                     SetEnv("Path", userPath + ";" + p, "user");
                 }
                 else if (target == "user") {
-                    var d = new FileInfo(dll);
+                    var dllFile = new FileInfo(dll);
                     var verInfo = FileVersionInfo.GetVersionInfo(dll);
                     if (verInfo.FileVersion == null || !verInfo.FileVersion.StartsWith(PYTHON_VERSION)
                         || !verInfo.FileDescription.StartsWith("Python") || verInfo.CompanyName != "Python Software Foundation"
-                        || d.Directory.Parent.Name != "Python") {
+                        || dllFile.Directory.Parent.Name != "Python") {
                         paths.Remove(p);
                         paths.Add(p);
                         SetEnv("Path", string.Join(";", (string[])paths.ToArray(typeof(string))), "user");
